@@ -17,6 +17,8 @@ internal static class PipeServerFactory
     /// </summary>
     public static NamedPipeServerStream Create(string pipeName)
     {
+        // Other systems have no pipe ACLs; the pipe is a Unix socket owned by the current user.
+        if (!OperatingSystem.IsWindows()) return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1);
         // Uses the Windows identity of the process, so this call depends on Windows.
         var sid = WindowsIdentity.GetCurrent().User!;
         var security = new PipeSecurity();
