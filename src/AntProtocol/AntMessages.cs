@@ -1,3 +1,4 @@
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -37,7 +38,11 @@ public record HrTelemetryMessage(int HeartRate, int RrIntervalMs) : AntMessage;
 /// </summary>
 public static class AntMessageSerializer
 {
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+    // The relaxed encoder keeps characters such as '+' in role names readable instead of \u002B.
+    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    {
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    };
 
     public static string Serialize(AntMessage message) => JsonSerializer.Serialize(message, Options);
 
