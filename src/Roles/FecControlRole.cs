@@ -101,12 +101,13 @@ internal class FecControlRole(ANT_Device device, ushort deviceNumber) : IAntChan
 
     private void HandleGeneralFeData(byte[] payload)
     {
-        byte elapsedTimeUnits = payload[1];
-        byte distanceUnits = payload[2];
-        int speedField = payload[3] | (payload[4] << 8);
-        int heartRateField = payload[5];
-        // The FE state is the upper nibble of byte 6.
-        int state = (payload[6] >> 4) & 0x0F;
+        // Byte 1 is the equipment type, which is not passed on.
+        byte elapsedTimeUnits = payload[2];
+        byte distanceUnits = payload[3];
+        int speedField = payload[4] | (payload[5] << 8);
+        int heartRateField = payload[6];
+        // The FE state is bits 4-6 of byte 7. Bit 7 is the lap toggle.
+        int state = (payload[7] >> 4) & 0x07;
 
         if (initializedAccumulators)
         {

@@ -75,13 +75,14 @@ internal class HrDisplayRole(ANT_Device device, ushort deviceNumber = 0) : IAntC
             lastLoggedPage = payload[0];
         }
 
-        // Only page 0x20 is used for the heart rate. All other pages are only logged.
-        if (payload[0] != 0x20)
+        // Data pages 0x00-0x07 carry the heart rate in byte 7. Bit 7 of byte 0 is the page-change
+        // toggle. All other pages are only logged.
+        if ((payload[0] & 0x7F) > 0x07)
         {
             return;
         }
 
-        int heartRate = payload[4];
+        int heartRate = payload[7];
         // Values 0 and 255 are treated as no reading. Unchanged values are not sent again, so the
         // output carries only changes.
         if (heartRate == 0 || heartRate == 255 || heartRate == lastHeartRate)
