@@ -6,6 +6,8 @@ public class RoleTests
     public async Task Simulated_trainer_follows_the_target_power()
     {
         using var program = new AntInterfaceProcess("--simulate-fec");
+        // Logged once the roles' state is known, so the greeting carries it.
+        program.WaitForOutput(line => line.StartsWith("Simulation (FE-C): aktiv"));
         using var inbound = await program.ConnectInbound();
         Assert.Equal(1, (await inbound.Next()).GetProperty("version").GetInt32());
         Assert.Equal("antinterface", (await inbound.Next()).GetProperty("role").GetString());
