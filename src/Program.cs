@@ -202,9 +202,9 @@ internal class Program
 
     private static string? GetVersion()
     {
-        var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-        var semver = System.Reflection.Assembly.GetExecutingAssembly()
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        var version = Assembly.GetExecutingAssembly().GetName().Version;
+        var semver = Assembly.GetExecutingAssembly()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion;
 
         if (!string.IsNullOrEmpty(semver))
