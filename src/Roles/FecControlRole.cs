@@ -118,7 +118,7 @@ internal class FecControlRole(ANT_Device device, ushort deviceNumber) : IAntChan
             accumulatedElapsedSeconds = accumulatedElapsedQuarterSeconds / 4;
             // Wraparound example: last 250, now 4 gives (4 - 250 + 256) & 0xFF = 10. A gap of 256
             // or more units between pages would be missed.
-            accumulatedDistanceMeters += (uint)(((distanceUnits - lastDistanceUnits + 256) & 0xFF));
+            accumulatedDistanceMeters += (uint)((distanceUnits - lastDistanceUnits + 256) & 0xFF);
         }
         else
         {
